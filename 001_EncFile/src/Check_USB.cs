@@ -5,6 +5,7 @@ using Microsoft.Win32;
 
 using System.Windows.Forms;
 using System.IO;
+using static PWD_Coding;
 
 namespace EncFile
 {

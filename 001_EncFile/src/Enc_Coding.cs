@@ -220,7 +220,7 @@ namespace EncFile
             DecFileStream.Close();
             Fake_BMP_Stream.Close();
 
-            if (Read_File_BUffer.Length < Enc_Block_Size)
+            if (Read_File_BUffer.Length <= Enc_Block_Size)
             {
                 if (Smail_Dec(Read_Dec_Header, Read_File_BUffer, Dec_Out_File_Path))
                 {

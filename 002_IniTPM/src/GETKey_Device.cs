@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.Windows.Forms;
+using static PWD_Coding;
 
 namespace IniTPM
 {
@@ -244,7 +245,7 @@ namespace IniTPM
         public void Save_USB_Key_Count()
         {
             int HowMany;
-            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Gigabyte\\Utpm",
+            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             HowMany = main_Reg.ValueCount;
             main_Reg.SetValue("UTPMOK", HowMany);
@@ -253,7 +254,7 @@ namespace IniTPM
 
         public void Save_USB_To_Reg(string USB_UID)
         {
-            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Gigabyte\\Utpm",
+            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             main_Reg.SetValue(USB_UID, 1);
             main_Reg.Close();
@@ -262,7 +263,7 @@ namespace IniTPM
 
         public void Remove_USB_from_Reg(string USB_UID)
         {
-            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Gigabyte\\Utpm",
+            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             main_Reg.DeleteValue(USB_UID, false);
             main_Reg.Close();

@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using IFXSPMGTPRVLib;
 using CypherAtlApi;
 using System.Threading;
+using static PWD_Coding;
 
 namespace Utray
 {
