@@ -946,6 +946,7 @@ namespace Utray
 					if ( Restore_information( Src_File ) != 0 )
 					{
 					Mount_PSD( "/" + TPM_Pwd );
+					TPM_USER_PWD = TPM_Pwd;
 					PSD_Flag = 5;
 					if( !timer2.Enabled)
 					{
@@ -1051,7 +1052,7 @@ namespace Utray
 			int Return_Type = 0;
 			try
 			{
-			xmlDoc.Load( File_Path );
+			xmlDoc.Load( new StringReader( File.ReadAllText( File_Path ) ) );
 			}
 			catch( Exception)
 			{
