@@ -280,6 +280,8 @@ namespace EncFile
 
                 return (true);
             }
+            DecFileStream.Close();
+            Fake_BMP_Stream.Close();
 
             return (false);
 
