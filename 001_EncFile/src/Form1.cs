@@ -166,7 +166,7 @@ namespace EncFile
             // 
             // Enc_But
             // 
-            this.Enc_But.Location = new System.Drawing.Point(175, 77);
+            this.Enc_But.Location = new System.Drawing.Point(160, 77);
             this.Enc_But.Name = "Enc_But";
             this.Enc_But.Size = new System.Drawing.Size(75, 24);
             this.Enc_But.TabIndex = 6;
@@ -175,7 +175,7 @@ namespace EncFile
             // 
             // Dec_But
             // 
-            this.Dec_But.Location = new System.Drawing.Point(256, 77);
+            this.Dec_But.Location = new System.Drawing.Point(241, 77);
             this.Dec_But.Name = "Dec_But";
             this.Dec_But.Size = new System.Drawing.Size(75, 24);
             this.Dec_But.TabIndex = 7;
@@ -184,9 +184,9 @@ namespace EncFile
             // 
             // Open_But
             // 
-            this.Open_But.Location = new System.Drawing.Point(337, 77);
+            this.Open_But.Location = new System.Drawing.Point(322, 77);
             this.Open_But.Name = "Open_But";
-            this.Open_But.Size = new System.Drawing.Size(75, 24);
+            this.Open_But.Size = new System.Drawing.Size(90, 24);
             this.Open_But.TabIndex = 8;
             this.Open_But.Text = "Open Folder";
             this.Open_But.Click += new System.EventHandler(this.Open_But_Click);

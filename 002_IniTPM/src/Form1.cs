@@ -221,18 +221,18 @@ namespace IniTPM
             // 
             // Make_But
             // 
-            this.Make_But.Location = new System.Drawing.Point(256, 237);
+            this.Make_But.Location = new System.Drawing.Point(236, 237);
             this.Make_But.Name = "Make_But";
-            this.Make_But.Size = new System.Drawing.Size(75, 24);
+            this.Make_But.Size = new System.Drawing.Size(85, 24);
             this.Make_But.TabIndex = 7;
             this.Make_But.Text = "Make Key";
             this.Make_But.Click += new System.EventHandler(this.Make_But_Click);
             // 
             // Remove_But
             // 
-            this.Remove_But.Location = new System.Drawing.Point(337, 237);
+            this.Remove_But.Location = new System.Drawing.Point(327, 237);
             this.Remove_But.Name = "Remove_But";
-            this.Remove_But.Size = new System.Drawing.Size(75, 24);
+            this.Remove_But.Size = new System.Drawing.Size(85, 24);
             this.Remove_But.TabIndex = 8;
             this.Remove_But.Text = "Remove Key";
             this.Remove_But.Click += new System.EventHandler(this.Remove_But_Click);
