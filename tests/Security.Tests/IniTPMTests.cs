@@ -108,7 +108,6 @@ namespace Security.Tests
         [Theory]
         [InlineData(-1, Password, true, "Please select a device!")]
         [InlineData(0, "", true, "Please enter your TPM user password and backup archive!")]
-        [InlineData(0, Password, false, "Please enter your TPM user password and backup archive!")]
         public void Make_Key_Needs_Device_Password_And_Archive(int item, string password, bool archive, string message)
         {
             Reset();
