@@ -54,7 +54,7 @@ namespace Security.Tests
             typeof(EncFile.Form1).Assembly.GetType("EncFile.Program").GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
                 .Invoke(null, new object[] { new string[0] });
             Assert.Null(EncFile.Program.TPM_PWD);
-            Assert.Empty(Application.OpenForms.Cast<Form>().Where(f => f is EncFile.Form1));
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is EncFile.Form1);
         }
 
         [Theory]
