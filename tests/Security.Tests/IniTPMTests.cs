@@ -26,12 +26,12 @@ namespace Security.Tests
             Field<Button>(form, button).PerformClick();
         }
 
-        void Make(int item, string password = Password, bool archive = true)
+        void Make(int item, string password = Password)
         {
             File.WriteAllText("archive.xml", Archive);
             if (item >= 0) Devices.Items[item].Selected = true;
             Field<TextBox>(form, "PWD_Text").Text = password;
-            Field<TextBox>(form, "Archive_Text").Text = archive ? Dir + "/archive.xml" : "";
+            Field<TextBox>(form, "Archive_Text").Text = Dir + "/archive.xml";
             Click("Make_But");
         }
 
@@ -44,10 +44,7 @@ namespace Security.Tests
         {
             dialogs.Dispose();
             if (form != null) form.Dispose();
-            if (utray == null) return;
-            utray.BT_Timer.Dispose();
-            utray.My_notifyIcon.Visible = false;
-            utray.Dispose();
+            Close_Utray(utray);
         }
 
         [Fact]
@@ -106,13 +103,13 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData(-1, Password, true, "Please select a device!")]
-        [InlineData(0, "", true, "Please enter your TPM user password and backup archive!")]
-        public void Make_Key_Needs_Device_Password_And_Archive(int item, string password, bool archive, string message)
+        [InlineData(-1, Password, "Please select a device!")]
+        [InlineData(0, "", "Please enter your TPM user password and backup archive!")]
+        public void Make_Key_Needs_Device_Password_And_Archive(int item, string password, string message)
         {
             Reset();
             Start();
-            Make(item, password, archive);
+            Make(item, password);
             Assert.True(dialogs.Wait(message));
             Assert.Null(Reg(Serial));
             Assert.False(File.Exists("E:\\" + File_Name("PWD.dat")));

@@ -84,6 +84,15 @@ namespace Security.Tests
             }).Select(int.Parse).ToArray();
         }
 
+        /// <summary>Stops a test's Utray window: its Bluetooth scan timer, its tray icon and the form.</summary>
+        public static void Close_Utray(Utray.Form1 form)
+        {
+            if (form == null) return;
+            if (form.BT_Timer != null) form.BT_Timer.Dispose();
+            if (form.My_notifyIcon != null) form.My_notifyIcon.Visible = false;
+            form.Dispose();
+        }
+
         /// <summary>Pumps the message loop until the condition holds or the time is up.</summary>
         public static bool Pump(Func<bool> until, int ms = 8000)
         {

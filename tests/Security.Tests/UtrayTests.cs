@@ -14,10 +14,9 @@ namespace Security.Tests
         Utray.Form1 form;
         const string Mounted = "tPSDLL.exe /" + Password;
 
-        Utray.Form1 Start()
+        void Start()
         {
             form = new Utray.Form1();
-            return form;
         }
 
         string Menu()
@@ -49,10 +48,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
-            if (form == null) return;
-            if (form.BT_Timer != null) form.BT_Timer.Dispose();
-            if (form.My_notifyIcon != null) form.My_notifyIcon.Visible = false;
-            form.Dispose();
+            Close_Utray(form);
         }
 
         [Theory]
