@@ -653,7 +653,7 @@ namespace Utray
 							{
 							string PSD_Pwd;
 							PSD_Pwd = "/";
-							PSD_Pwd += Get_PWD( PWD_Path , i ); 
+							PSD_Pwd += TPM_USER_PWD = Get_PWD( PWD_Path , i ); 
 							Mount_PSD( PSD_Pwd );
 							}
 						}

@@ -22,7 +22,9 @@ namespace Utray
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new Form1());
+                Form1 form = new Form1();
+                if (!form.IsDisposed)
+                    Application.Run(form);
             }
             catch (Exception e)
             {

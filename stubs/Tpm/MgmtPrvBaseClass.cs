@@ -1,7 +1,7 @@
 // Stand-in for the TPM vendor's management library (IFXSPMGTPRVLib / CypherAtlApi): there is no TPM chip here.
 // Its state is read from tpm.txt in the working (program) folder, one "name=value" a line:
 //   chip=1            0 = no chip: Connect throws
-//   state1=2 ...      what GetState(id) returns (1 chip, 2 owner, 3 user, 8 PSD)
+//   state1=2 ...      what GetState(id) returns (1 chip, 2 owner, 3 user, 8 PSD); 0 without a chip
 //   password=...      the TPM user password that VerifyBasicUserKeyPassword accepts
 //   drives=PSD0       the PSD drive id(s), comma separated, that GetDriveList returns
 // RestoreUser and UnmountDrive append a line to tpm.log in the same folder.
@@ -43,6 +43,8 @@ namespace IFXSPMGTPRVLib
         public int GetState(int id)
         {
             int state;
+            if (Setting("chip") != "1")
+                return 0;
             return int.TryParse(Setting("state" + id), out state) ? state : 0;
         }
 

@@ -43,7 +43,7 @@ namespace Security.Tests
             USB_Key_Files();
             Start();
             Device_Change(0x8000);
-            Assert.True(Pump(() => form.TPM_USER_PWD == Password));
+            Assert.True(Pump(() => form.PSD_Flag == 3));
         }
 
         public void Dispose()
@@ -52,16 +52,17 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData("chip=0\n", "Can't find TPM Chipset!")]
+        [InlineData("chip=0\nstate1=2\nstate2=2\n", "Can't find TPM Chipset!\nPlease check TPM Chipset states!")]
         [InlineData("chip=1\nstate1=1\n", "Please check TPM Chipset states!")]
-        public void Start_Without_Usable_Chip_Says_So(string tpm, string message)
+        public void Start_Without_Usable_Chip_Says_So_And_Ends(string tpm, string messages)
         {
             Reset(tpm: tpm);
             using (Dialogs dialogs = new Dialogs())
             {
-                Start();
-                Assert.True(dialogs.Wait(message));
-                Assert.Null(form.My_notifyIcon);
+                typeof(Utray.Form1).Assembly.GetType("Utray.Program").GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(null, null);
+                Assert.Equal(messages, dialogs.Text);
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is Utray.Form1);
             }
         }
 
@@ -91,7 +92,11 @@ namespace Security.Tests
             Start();
             Assert.Contains("RestoreUser E:\\" + File_Name("Utpmbackup.xml") + " S-1-5-21 S-1-5-21-1001", Log("tpm.log"));
             Assert.True(Pump(() => Log("programs.log").Contains(Mounted)));
-            Assert.Contains("View User Password", Menu());
+            using (Dialogs dialogs = new Dialogs())
+            {
+                Click("View User Password");
+                Assert.True(dialogs.Wait("Your TPM user password is:\"" + Password + "\""));
+            }
             Device_Change(0x8000);
             Assert.True(Pump(() => form.TPM_USER_PWD == Password && form.PSD_Flag == 3));
             File.WriteAllText("usb.txt", "");
