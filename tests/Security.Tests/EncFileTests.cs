@@ -51,8 +51,7 @@ namespace Security.Tests
         public void Without_Password_Argument_It_Ends()
         {
             EncFile.Program.TPM_PWD = null;
-            typeof(EncFile.Form1).Assembly.GetType("EncFile.Program").GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(null, new object[] { new string[0] });
+            Run_Main(typeof(EncFile.Form1), new string[0]);
             Assert.Null(EncFile.Program.TPM_PWD);
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is EncFile.Form1);
         }

@@ -131,8 +131,7 @@ namespace Security.Tests
         public void CfgAutoBackup_Starts_The_Platform_Wizard()
         {
             Reset();
-            typeof(IniTPM.Form1).Assembly.GetType("IniTPM.Program").GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(null, new object[] { new[] { "/CfgAutoBackup" } });
+            Run_Main(typeof(IniTPM.Form1), new[] { "/CfgAutoBackup" });
             Assert.True(Pump(() => Log("programs.log").Contains("SpPlatformWizard.exe /CfgAutoBackup")));
         }
     }

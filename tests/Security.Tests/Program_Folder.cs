@@ -105,6 +105,13 @@ namespace Security.Tests
             return until();
         }
 
+        /// <summary>Runs the Main of the program that holds the form type, with the start command's arguments (none for Utray).</summary>
+        public static void Run_Main(Type form, string[] args = null)
+        {
+            form.Assembly.GetType(form.Namespace + ".Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, args == null ? null : new object[] { args });
+        }
+
         public static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);

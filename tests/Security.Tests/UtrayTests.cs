@@ -59,8 +59,7 @@ namespace Security.Tests
             Reset(tpm: tpm);
             using (Dialogs dialogs = new Dialogs())
             {
-                typeof(Utray.Form1).Assembly.GetType("Utray.Program").GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(null, null);
+                Run_Main(typeof(Utray.Form1));
                 Assert.Equal(messages, dialogs.Text);
                 Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is Utray.Form1);
             }
