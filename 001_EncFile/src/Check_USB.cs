@@ -19,7 +19,7 @@ namespace EncFile
             string PWD_String = "";
             try
             {
-                FileStream PWD_Stream = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read);
+                using FileStream PWD_Stream = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read);
                 BinaryReader PWD_Reader = new BinaryReader(PWD_Stream);
                 byte[] PWD_Byte = new byte[PWD_Stream.Length];
                 for (int i = 0; i < PWD_Stream.Length; i++)
@@ -65,6 +65,8 @@ namespace EncFile
             char[] buf = new char[512];
             chr2 = new char[512];
             TPM_USBID = "";
+            USB_Ser_ID = new string[0];
+            USB_Device_Count = 0;
             try
             {
                 fixed (char* buf2 = buf)
@@ -159,7 +161,7 @@ namespace EncFile
             string PWD = "";
 
             Emun_USB_Device();
-            for (i = 0; i < USB_Ser_ID.Length; i++)
+            for (i = 0; i < USB_Ser_ID.Length && PWD.Length == 0; i++)
             {
                 if (check_USB_ID(USB_Ser_ID[i]) != -1)
                 {

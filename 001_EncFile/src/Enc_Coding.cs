@@ -47,8 +47,8 @@ namespace EncFile
             {
                 long Read_FileLen = 0;
                 byte[] Read_File_BUffer = new byte[Enc_Block_Size];
-                FileStream EncFileStream = new FileStream(Enc_File_Path, FileMode.Open);
-                FileStream EncOutFileStream = new FileStream(Enc_Out_File_Path, FileMode.Create);
+                using FileStream EncFileStream = new FileStream(Enc_File_Path, FileMode.Open);
+                using FileStream EncOutFileStream = new FileStream(Enc_Out_File_Path, FileMode.Create);
 
                 DESCryptoServiceProvider Enc_Key = Create_Enc_Date();
                 byte[] Enc_Header = Create_Enc_Header(Enc_Key.Key, Enc_Key.IV);
@@ -239,8 +239,8 @@ namespace EncFile
 
         private bool Big_Dec(string Dec_File_Path, string Dec_Out_File_Path)
         {
-            FileStream DecFileStream = new FileStream(Dec_File_Path, FileMode.Open);
-            FileStream Fake_BMP_Stream = new FileStream("B1.bmp", FileMode.Open);
+            using FileStream DecFileStream = new FileStream(Dec_File_Path, FileMode.Open);
+            using FileStream Fake_BMP_Stream = new FileStream("B1.bmp", FileMode.Open);
             byte[] Fake_BMP_Buffer = new byte[Fake_BMP_Stream.Length];
             byte[] Read_File_BUffer = new byte[Enc_Block_Size + 8];
             byte[] Read_Dec_Header = new byte[128];
@@ -250,7 +250,7 @@ namespace EncFile
             DESCryptoServiceProvider Dec_Key_Date = Get_Enc_Date(Read_Dec_Header);
             if (Dec_Key_Date != null)
             {
-                FileStream DecOutFileStream = new FileStream(Dec_Out_File_Path, FileMode.Create);
+                using FileStream DecOutFileStream = new FileStream(Dec_Out_File_Path, FileMode.Create);
 
                 long Read_FileLen = 0;
                 while (true)
@@ -280,8 +280,6 @@ namespace EncFile
 
                 return (true);
             }
-            DecFileStream.Close();
-            Fake_BMP_Stream.Close();
 
             return (false);
 

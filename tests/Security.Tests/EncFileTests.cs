@@ -80,10 +80,11 @@ namespace Security.Tests
         [InlineData(1020)]
         [InlineData(1024)]
         [InlineData(5000)]
-        public void Encrypt_Then_Decrypt_With_USB_Key_Gives_The_Same_Bytes(int size)
+        [InlineData(100, "E " + Serial + "\nF 0000BBBB2222\n")]
+        public void Encrypt_Then_Decrypt_With_USB_Key_Gives_The_Same_Bytes(int size, string usb = "E " + Serial + "\n")
         {
-            Reset();
-            Register(Serial, 1);
+            Reset(usb: usb);
+            Register(Serial, 1, "0000BBBB2222", 1);
             USB_Key_Files();
             Start();
             byte[] plain = Plain(size);
@@ -99,11 +100,12 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData(DialogResult.Yes, "Decrypt file success!")]
-        [InlineData(DialogResult.No, "Decrypt file fail!")]
-        public void Decrypt_Without_USB_Key_Asks_To_Go_On_By_Hand(DialogResult answer, string result)
+        [InlineData(DialogResult.Yes, "Decrypt file success!", "")]
+        [InlineData(DialogResult.No, "Decrypt file fail!", "")]
+        [InlineData(DialogResult.Yes, "Decrypt file success!", null)]
+        public void Decrypt_Without_USB_Key_Asks_To_Go_On_By_Hand(DialogResult answer, string result, string usb)
         {
-            Reset(usb: "");
+            Reset(usb: usb);
             Start();
             byte[] plain = Plain(2000);
             Assert.Equal("Encrypt file success!", Run("Enc_But", Path.Combine(work, "plain.txt"), Path.Combine(work, "out")));
