@@ -350,6 +350,7 @@ namespace Utray
 			{
 			MessageBox.Show( "Can't find TPM Chipset!" );
 			Close();
+			return;
 			}
 			if( I_back.GetState( 1 ) != 2)
 			{
@@ -670,6 +671,8 @@ namespace Utray
 		private void Set_Run()
 		{
 			string Y_Str;
+			try
+			{
 			RegistryKey KEY1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", RegistryKeyPermissionCheck.ReadWriteSubTree );
 			Y_Str = System.IO.Directory.GetCurrentDirectory();
 			Y_Str += "\\run.exe";
@@ -685,6 +688,11 @@ namespace Utray
 				KEY1.SetValue( "UTPMOK", Y_Str );
 			}
 			KEY1.Close();
+			}
+			catch( System.Security.SecurityException )
+			{
+			// Writing the machine's RunOnce key needs administrator rights; without them Utray goes on.
+			}
 		}
 
 		private void Remove_Key()
@@ -1123,7 +1131,7 @@ namespace Utray
 			string PWD_Return = "";
 			try
 			{
-			FileStream PWD_Read = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read );
+			using FileStream PWD_Read = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read );
 			BinaryReader BR_Read = new BinaryReader( PWD_Read );
 			PWD_Array = new Byte[ PWD_Read.Length ];
 			for ( int i = 0; i < PWD_Read.Length; i++	)
@@ -1338,6 +1346,7 @@ switch(PSD_Flag)
 			buffer = new char[512];
 
 			Str_Buffer = "";
+			USB_Ser_ID = new string[0];
 			try{
 				fixed( char *cBuffer = ch_buf)
 				{
@@ -1519,6 +1528,7 @@ switch(PSD_Flag)
 			int PWD_Lenght = PWD_Str.Length;
 			StreamReader XML_File = new StreamReader( XML_File_Path );
 			string XML_String = XML_File.ReadToEnd( );
+			XML_File.Close( );
 			sum = 0;
 			i = 0;
 			BIOS_CLASS[i] = GET_LoBYTE( PWD_Lenght );
@@ -1985,7 +1995,7 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 		{
 			Byte[] PWD_Array;
 			string PWD_Return = "";
-			FileStream PWD_Read = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read );
+			using FileStream PWD_Read = new FileStream(PWD_Filename, FileMode.Open, FileAccess.Read );
 			BinaryReader BR_Read = new BinaryReader( PWD_Read );
 			PWD_Array = new Byte[ PWD_Read.Length ];
 			for ( int i = 0; i < PWD_Read.Length; i++	)

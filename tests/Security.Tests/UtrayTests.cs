@@ -52,7 +52,7 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData("chip=0\nstate1=2\nstate2=2\n", "Can't find TPM Chipset!\nPlease check TPM Chipset states!")]
+        [InlineData("chip=0\nstate1=2\nstate2=2\n", "Can't find TPM Chipset!")]
         [InlineData("chip=1\nstate1=1\n", "Please check TPM Chipset states!")]
         public void Start_Without_Usable_Chip_Says_So_And_Ends(string tpm, string messages)
         {
