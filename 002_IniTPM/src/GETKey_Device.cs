@@ -30,6 +30,7 @@ namespace IniTPM
             //0 is USB storage 
             //1 is BT
             int select = Sel;
+            D_Array = null;
             switch (select)
             {
                 case 0:
@@ -247,6 +248,7 @@ namespace IniTPM
             int HowMany;
             Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            main_Reg.DeleteValue("UTPMOK", false);
             HowMany = main_Reg.ValueCount;
             main_Reg.SetValue("UTPMOK", HowMany);
             main_Reg.Close();

@@ -29,7 +29,14 @@ namespace IniTPM
                 Wiz_Path = Get_Wiz_Path("C_SpPlatformWizard1");
                 pro.StartInfo.FileName = Wiz_Path;
                 pro.StartInfo.Arguments = Arges[0];
-                pro.Start();
+                try
+                {
+                    pro.Start();
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show(e.Message);
+                }
                 return;
             }
 
@@ -48,8 +55,8 @@ namespace IniTPM
         private static string Get_Wiz_Path(string Wiz_Name)
         {
             string Reg_Path = null;
-            Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Infineon\\TPM Software", false);
-            Reg_Path = (string)main_Reg.GetValue(Wiz_Name);
+            using Microsoft.Win32.RegistryKey main_Reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Infineon\\TPM Software", false);
+            Reg_Path = (string)main_Reg?.GetValue(Wiz_Name);
             return Reg_Path;
         }
     }

@@ -1847,6 +1847,7 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 		{
 			int CountS;
 			RegistryKey KEY1 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",RegistryKeyPermissionCheck.ReadWriteSubTree);
+			KEY1.DeleteValue( "UTPMOK", false );
 			CountS = KEY1.ValueCount;
 			KEY1.SetValue("UTPMOK" , CountS );
 			KEY1.Close();

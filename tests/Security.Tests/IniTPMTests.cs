@@ -119,7 +119,7 @@ namespace Security.Tests
         public void Remove_Key_Unregisters_It_And_Recounts()
         {
             Reset();
-            Register(Serial, 1, "Other", 1);
+            Register("R_BIOS", 0, Serial, 1, "Other", 1);
             Start();
             Devices.Items[0].Selected = true;
             Click("Remove_But");
