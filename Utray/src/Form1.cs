@@ -320,7 +320,7 @@ namespace Utray
 		public bool BT_Set_Info = false;
 		public int BT_Timeout = 5;
 		public int Scan_BT_Timeout = 1000;
-		public int PSD_Flag = 0;
+		public int PSD_Flag = Mount_PSD_Flag.PSD_not_init;
 		public bool BT_Thread_Run = false;
 		public int BT_Check_Flag_Times = 3;
 		public System.Text.StringBuilder sbTitle = new System.Text.StringBuilder(1024);
@@ -352,7 +352,7 @@ namespace Utray
 			Close();
 			return;
 			}
-			if( I_back.GetState( 1 ) != 2)
+			if( I_back.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED)
 			{
 			MessageBox.Show( "Please check TPM Chipset states!" );
 			Close();
@@ -363,7 +363,7 @@ namespace Utray
 			UICO = new System.Drawing.Icon( "TPM_icon.ico" );
 			DICO =  new System.Drawing.Icon( "DTPM_icon.ico" );
 
-			if( I_back.GetState( 2 ) != 2 )
+			if( I_back.GetState( SecurityPlatformStateId.SPSI_OWNER ) != SecurityPlatformOwnerState.SPOS_INITIALIZED )
 			{
 				Check_Key_And_Remove();
 				Make_Tray( 1 );
@@ -386,7 +386,7 @@ namespace Utray
 				}
 				else
 				{
-				if( I_back.GetState( 8 ) == 6 )
+				if( I_back.GetState( SecurityPlatformStateId.SPSI_PSD ) == SecurityPlatformPSDState.SPPSDS_CONFIGURED_USER )
 				{
 					Make_Tray_Menu( 3 );
 					Show_ICON_Tip( "Please Click \"Configure Smart TPM devices...\" to Set UP Smart TPM!" );
@@ -411,8 +411,8 @@ namespace Utray
 
 		private void Set_Ini_Menu()
 		{
-			int TPM_State = I_back.GetState( 2 );
-			if( TPM_State == 2)
+			int TPM_State = I_back.GetState( SecurityPlatformStateId.SPSI_OWNER );
+			if( TPM_State == SecurityPlatformOwnerState.SPOS_INITIALIZED)
 			{
 			RegistryKey KEY1 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",RegistryKeyPermissionCheck.ReadWriteSubTree);			
 			Ini_PSD_Check();
@@ -928,7 +928,7 @@ namespace Utray
 			TPM_USER_PWD = "";
 			EFS_Login_flag = false;
 			Set_Expoler( 2 );
-			PSD_Flag = 4;
+			PSD_Flag = Mount_PSD_Flag.PSD_not_Mount_By_USB;
 		}
 
 		private void DupClick(object sender, System.EventArgs args)
@@ -955,7 +955,7 @@ namespace Utray
 					{
 					Mount_PSD( "/" + TPM_Pwd );
 					TPM_USER_PWD = TPM_Pwd;
-					PSD_Flag = 5;
+					PSD_Flag = Mount_PSD_Flag.PSD_Mount_BY_Login;
 					if( !timer2.Enabled)
 					{
 					timer2.Enabled = true;
@@ -2107,7 +2107,7 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 			}
 			catch(Exception)
 			{
-			if ( I_back.GetState( 1 ) != 2 )
+			if ( I_back.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED )
 			{
 			MessageBox.Show( "TPM Chip is disabled!" );
 			}
