@@ -50,7 +50,7 @@ namespace EncFile
                 using FileStream EncFileStream = new FileStream(Enc_File_Path, FileMode.Open);
                 using FileStream EncOutFileStream = new FileStream(Enc_Out_File_Path, FileMode.Create);
 
-                DESCryptoServiceProvider Enc_Key = Create_Enc_Date();
+                DESCryptoServiceProvider Enc_Key = Create_Enc_Key();
                 byte[] Enc_Header = Create_Enc_Header(Enc_Key.Key, Enc_Key.IV);
                 byte[] Fake_Bmp = Fake_BMP();
 
@@ -97,7 +97,7 @@ namespace EncFile
         {
             try
             {
-                DESCryptoServiceProvider Enc_Key = Create_Enc_Date();
+                DESCryptoServiceProvider Enc_Key = Create_Enc_Key();
                 byte[] Enc_Header = Create_Enc_Header(Enc_Key.Key, Enc_Key.IV);
                 byte[] Enc_Byte = Encrypt(Read_File_BUffer, Enc_Key);
                 byte[] Fake_Bmp = Fake_BMP();
@@ -151,9 +151,9 @@ namespace EncFile
                 Tem_Byte[Tem_Int_Index] = o;
                 Tem_Int_Index++;
             }
-            byte[] end = RSA.Encrypt(Tem_Byte, false);
+            byte[] Enc_Header = RSA.Encrypt(Tem_Byte, false);
 
-            return end;
+            return Enc_Header;
         }
 
         private byte[] Get_Enc_Header(byte[] Enc_Header_Byte)
@@ -172,10 +172,10 @@ namespace EncFile
             }
             else
             {
-                string Feature;
-                Feature = "Load USB Key fail,PLease check your TPM Key" + System.Environment.NewLine;
-                Feature += "Do you want to input your TPM USER password manually?";
-                DialogResult dr = MessageBox.Show(Feature, "Encript File", MessageBoxButtons.YesNo);
+                string Ask_Message;
+                Ask_Message = "Load USB Key fail,PLease check your TPM Key" + System.Environment.NewLine;
+                Ask_Message += "Do you want to input your TPM USER password manually?";
+                DialogResult dr = MessageBox.Show(Ask_Message, "Encript File", MessageBoxButtons.YesNo);
                 if (dr == DialogResult.Yes)
                 {
                     RSACryptoServiceProvider RSA = new RSACryptoServiceProvider(cspParameters);
@@ -198,9 +198,9 @@ namespace EncFile
 
             fixed (char* buf1 = buf)
             {
-                SecureString T_s = new SecureString(buf1, ((int)buf.Length));
+                SecureString Secure_PWD = new SecureString(buf1, buf.Length);
 
-                return T_s;
+                return Secure_PWD;
             }
             
         }
@@ -247,8 +247,8 @@ namespace EncFile
 
             DecFileStream.Read(Fake_BMP_Buffer, 0, (int)Fake_BMP_Stream.Length);
             DecFileStream.Read(Read_Dec_Header, 0, 128);
-            DESCryptoServiceProvider Dec_Key_Date = Get_Enc_Date(Read_Dec_Header);
-            if (Dec_Key_Date != null)
+            DESCryptoServiceProvider Dec_Key = Get_Enc_Key(Read_Dec_Header);
+            if (Dec_Key != null)
             {
                 using FileStream DecOutFileStream = new FileStream(Dec_Out_File_Path, FileMode.Create);
 
@@ -263,14 +263,14 @@ namespace EncFile
                     }
                     else if (Read_FileLen == Enc_Block_Size + 8)
                     {
-                        byte[] Dec_Byte = Decrypt(Read_File_BUffer, Dec_Key_Date);
+                        byte[] Dec_Byte = Decrypt(Read_File_BUffer, Dec_Key);
                         DecOutFileStream.Write(Dec_Byte, 0, Dec_Byte.Length);
                     }
                     else
                     {
                         byte[] Read_File_Buffer_Len = new byte[Read_FileLen - 1];
                         Array.Copy(Read_File_BUffer, Read_File_Buffer_Len, Read_FileLen - 1);
-                        byte[] Dec_Byte = Decrypt(Read_File_Buffer_Len, Dec_Key_Date);
+                        byte[] Dec_Byte = Decrypt(Read_File_Buffer_Len, Dec_Key);
                         DecOutFileStream.Write(Dec_Byte, 0, Dec_Byte.Length);
                     }
                 }
@@ -290,10 +290,10 @@ namespace EncFile
             try
             {
 
-                DESCryptoServiceProvider Dec_Key_Date = Get_Enc_Date(Read_Head);
-                if (Dec_Key_Date != null)
+                DESCryptoServiceProvider Dec_Key = Get_Enc_Key(Read_Head);
+                if (Dec_Key != null)
                 {
-                    byte[] Dec_Byte = Decrypt(Read_File_BUffer, Dec_Key_Date);
+                    byte[] Dec_Byte = Decrypt(Read_File_BUffer, Dec_Key);
                     FileStream DecOutFileStream = new FileStream(Dec_Out_File_Path, FileMode.Create);
                     DecOutFileStream.Write(Dec_Byte, 0, Dec_Byte.Length);
                     DecOutFileStream.Close();
@@ -309,31 +309,31 @@ namespace EncFile
             }
         }
 
-        public DESCryptoServiceProvider Get_Enc_Date(byte[] Read_Head)
+        public DESCryptoServiceProvider Get_Enc_Key(byte[] Read_Head)
         {
-            DESCryptoServiceProvider Date = new DESCryptoServiceProvider();
-            byte[] end = Get_Enc_Header(Read_Head);
-            if (end[0] == 0xff && end[1] == 0xff)
+            DESCryptoServiceProvider Des_Key = new DESCryptoServiceProvider();
+            byte[] Dec_Header = Get_Enc_Header(Read_Head);
+            if (Dec_Header[0] == 0xff && Dec_Header[1] == 0xff)
             {
-                Date = null;
-                return Date;
+                Des_Key = null;
+                return Des_Key;
             }
 
             int Key_Len = 0x08;
             int Enc_Index = 0;
             int Enc_Key_Index = 0;
             int Enc_IV_Index = 0;
-            byte[] GKey = new byte[Date.Key.Length];
-            byte[] GIV = new byte[Date.IV.Length];
-            foreach (byte o in end)
+            byte[] GKey = new byte[Des_Key.Key.Length];
+            byte[] GIV = new byte[Des_Key.IV.Length];
+            foreach (byte o in Dec_Header)
             {
                 switch (Enc_Index)
                 {
                     case 0:
-                        Key_Len = end[Enc_Index];
+                        Key_Len = Dec_Header[Enc_Index];
                         break;
                     case 1:
-                        int IV_Len = end[Enc_Index];
+                        int IV_Len = Dec_Header[Enc_Index];
                         break;
                     default:
                         if (Enc_Index < (2 + Key_Len))
@@ -350,13 +350,13 @@ namespace EncFile
                 }
                 Enc_Index++;
             }
-            Date.Key = GKey;
-            Date.IV = GIV;
+            Des_Key.Key = GKey;
+            Des_Key.IV = GIV;
 
-            return Date;
+            return Des_Key;
         }
 
-        public DESCryptoServiceProvider Create_Enc_Date()
+        public DESCryptoServiceProvider Create_Enc_Key()
         {
             DESCryptoServiceProvider DesCsp = new DESCryptoServiceProvider();
             DesCsp.GenerateKey();
@@ -367,29 +367,29 @@ namespace EncFile
 
         public static byte[] Encrypt(byte[] Read_File_BUffer, SymmetricAlgorithm key)
         {
-            MemoryStream end = new MemoryStream();
+            MemoryStream Out_Stream = new MemoryStream();
 
-            CryptoStream cs = new CryptoStream(end, key.CreateEncryptor(), CryptoStreamMode.Write);
+            CryptoStream cs = new CryptoStream(Out_Stream, key.CreateEncryptor(), CryptoStreamMode.Write);
             cs.Write(Read_File_BUffer, 0, Read_File_BUffer.Length);
             cs.Close();
-            byte[] fff = end.ToArray();
-            end.Close();
+            byte[] Enc_Byte = Out_Stream.ToArray();
+            Out_Stream.Close();
 
-            return fff;
+            return Enc_Byte;
         }
 
         public static byte[] Decrypt(byte[] CypherText, SymmetricAlgorithm key)
         {
-            MemoryStream end = new MemoryStream(CypherText);
+            MemoryStream In_Stream = new MemoryStream(CypherText);
 
-            CryptoStream de_csDecrypt = new CryptoStream(end, key.CreateDecryptor(), CryptoStreamMode.Read);
-            byte[] fff = end.ToArray();
-            int Read_Len = de_csDecrypt.Read(fff, 0, fff.Length);
+            CryptoStream de_csDecrypt = new CryptoStream(In_Stream, key.CreateDecryptor(), CryptoStreamMode.Read);
+            byte[] Dec_Byte = In_Stream.ToArray();
+            int Read_Len = de_csDecrypt.Read(Dec_Byte, 0, Dec_Byte.Length);
             de_csDecrypt.Close();
-            end.Close();
-            Array.Resize(ref fff, Read_Len);
+            In_Stream.Close();
+            Array.Resize(ref Dec_Byte, Read_Len);
 
-            return fff;
+            return Dec_Byte;
         }
 
         public void Set_Directory(string Key_Name, string Directory)

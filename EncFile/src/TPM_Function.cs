@@ -18,12 +18,12 @@ namespace EncFile
 
         private const int STATE_TPM_ENABLED = 1;
         private const int STATE_OWNED = 2;
-        private const int STATE_USERS_ISOWNER = 3;
-        private const int STATE_OWNEREVICT = 8;
+        private const int STATE_USER_INITIALIZED = 3;
+        private const int STATE_PSD = 8;
         private const int STATE_TRUE = 2;
-        private const int STATE_FALSE = 6;
+        private const int STATE_PSD_CONFIGURED = 6;
 
-        public MgmtPrvBaseClass I_back;
+        public MgmtPrvBaseClass TPM_Mgmt;
 
 
         public bool Check_TPM()
@@ -55,10 +55,10 @@ namespace EncFile
         {
             int nRetVal = TPM_States_ID.Check_OK;
             
-            I_back = new MgmtPrvBaseClass();
+            TPM_Mgmt = new MgmtPrvBaseClass();
             try
             { 
-                I_back.Connect("");
+                TPM_Mgmt.Connect("");
             }
             catch (Exception Ex)
             {
@@ -66,29 +66,29 @@ namespace EncFile
                 
                 return TPM_States_ID.Check_CHIP_Fail;
             }
-            nRetVal = I_back.GetState(STATE_TPM_ENABLED);
+            nRetVal = TPM_Mgmt.GetState(STATE_TPM_ENABLED);
             if (nRetVal != STATE_TRUE)
             {
                 MessageBox.Show("Please check TPM Chipset states!");
                 return TPM_States_ID.Check_CHIP_Fail;
             }
 
-            nRetVal = I_back.GetState(STATE_OWNED);
+            nRetVal = TPM_Mgmt.GetState(STATE_OWNED);
             if (nRetVal != STATE_TRUE)
             {
                 MessageBox.Show("Please check TPM Owner states!");
                 return TPM_States_ID.Check_OWNER_Fail;
             }
 
-            nRetVal = I_back.GetState(STATE_USERS_ISOWNER);
+            nRetVal = TPM_Mgmt.GetState(STATE_USER_INITIALIZED);
             if (nRetVal != STATE_TRUE)
             {
                 MessageBox.Show("Please check TPM user states!");
                 return TPM_States_ID.Check_USER_Fail;
             }
 
-            nRetVal = I_back.GetState(STATE_OWNEREVICT);
-            if (nRetVal != STATE_FALSE)
+            nRetVal = TPM_Mgmt.GetState(STATE_PSD);
+            if (nRetVal != STATE_PSD_CONFIGURED)
             {
                 MessageBox.Show("Please check TPM states!");
                 return TPM_States_ID.Check_PSD_Fail;

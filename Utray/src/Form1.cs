@@ -302,7 +302,7 @@ namespace Utray
 		public int USB_Device_Count;
 		public int Array_Length;
 		public char[] PWD_Str_BIOS;
-		public MgmtPrvBaseClass I_back;
+		public MgmtPrvBaseClass TPM_Mgmt;
 		public string[] USB_Ser_ID;
 		public string[] USB_Lable;
 		public bool EFS_Login_flag = false;
@@ -340,11 +340,11 @@ namespace Utray
 			Check_BIOS_Support();
 			Click_Flag = false;
 			Watch_System_File();
-			I_back = new MgmtPrvBaseClass();
+			TPM_Mgmt = new MgmtPrvBaseClass();
 			try
 			{
 				System.Threading.Thread.Sleep(1000);
-				I_back.Connect("");
+				TPM_Mgmt.Connect("");
 			}
 			catch( Exception )
 			{
@@ -352,7 +352,7 @@ namespace Utray
 			Close();
 			return;
 			}
-			if( I_back.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED)
+			if( TPM_Mgmt.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED)
 			{
 			MessageBox.Show( "Please check TPM Chipset states!" );
 			Close();
@@ -363,7 +363,7 @@ namespace Utray
 			UICO = new System.Drawing.Icon( "TPM_icon.ico" );
 			DICO =  new System.Drawing.Icon( "DTPM_icon.ico" );
 
-			if( I_back.GetState( SecurityPlatformStateId.SPSI_OWNER ) != SecurityPlatformOwnerState.SPOS_INITIALIZED )
+			if( TPM_Mgmt.GetState( SecurityPlatformStateId.SPSI_OWNER ) != SecurityPlatformOwnerState.SPOS_INITIALIZED )
 			{
 				Check_Key_And_Remove();
 				Make_Tray( 1 );
@@ -386,7 +386,7 @@ namespace Utray
 				}
 				else
 				{
-				if( I_back.GetState( SecurityPlatformStateId.SPSI_PSD ) == SecurityPlatformPSDState.SPPSDS_CONFIGURED_USER )
+				if( TPM_Mgmt.GetState( SecurityPlatformStateId.SPSI_PSD ) == SecurityPlatformPSDState.SPPSDS_CONFIGURED_USER )
 				{
 					Make_Tray_Menu( 3 );
 					Show_ICON_Tip( "Please Click \"Configure Smart TPM devices...\" to Set UP Smart TPM!" );
@@ -411,7 +411,7 @@ namespace Utray
 
 		private void Set_Ini_Menu()
 		{
-			int TPM_State = I_back.GetState( SecurityPlatformStateId.SPSI_OWNER );
+			int TPM_State = TPM_Mgmt.GetState( SecurityPlatformStateId.SPSI_OWNER );
 			if( TPM_State == SecurityPlatformOwnerState.SPOS_INITIALIZED)
 			{
 			RegistryKey KEY1 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Norrano\\Utpm",RegistryKeyPermissionCheck.ReadWriteSubTree);			
@@ -718,7 +718,7 @@ namespace Utray
 				string Driver_ID = Get_Dev_ID();
 				if( Driver_ID != "" )
 				{
-					I_back.UnmountDrive( Driver_ID, SecurityPlatformPSDUnmountFlags.SPPUF_FORCE);
+					TPM_Mgmt.UnmountDrive( Driver_ID, SecurityPlatformPSDUnmountFlags.SPPUF_FORCE);
 				}
 			My_notifyIcon.Icon = DICO;
 			Make_Tray_Menu( 1 );
@@ -772,8 +772,8 @@ namespace Utray
 
 			{
 			Sel_Driver = 6;
-			Dev = I_back.GetInterface(Sel_Driver);
-			Dev_List = I_back.GetDriveList( 0 );
+			Dev = TPM_Mgmt.GetInterface(Sel_Driver);
+			Dev_List = TPM_Mgmt.GetDriveList( 0 );
 			ilist = (IMPCollection)Dev_List;
 			ienum = ilist.GetEnumerator();
 
@@ -1076,7 +1076,7 @@ namespace Utray
 				string User_SID,Machine_SID;
 				User_SID = xmlDoc.SelectNodes("IFXBackupRestoreData/MachineSID/UserSID").Item(1).Attributes.Item(0).Value;
 				Machine_SID = xmlDoc.SelectNodes("IFXBackupRestoreData/MachineSID").Item(0).Attributes.Item(1).Value;
-				I_back.RestoreUser( File_Path,Machine_SID,User_SID,0 );
+				TPM_Mgmt.RestoreUser( File_Path,Machine_SID,User_SID,0 );
 				Return_Type = 1;
 				}
 				catch( Exception)
@@ -2103,11 +2103,11 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 			bool Check;
 			try
 			{
-				Check = I_back.VerifyBasicUserKeyPassword(PWD);
+				Check = TPM_Mgmt.VerifyBasicUserKeyPassword(PWD);
 			}
 			catch(Exception)
 			{
-			if ( I_back.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED )
+			if ( TPM_Mgmt.GetState( SecurityPlatformStateId.SPSI_CHIP ) != SecurityPlatformChipState.SPCS_ENABLED )
 			{
 			MessageBox.Show( "TPM Chip is disabled!" );
 			}
