@@ -29,9 +29,8 @@ namespace IniTPM
         {
             //0 is USB storage 
             //1 is BT
-            int select = Sel;
             D_Array = null;
-            switch (select)
+            switch (Sel)
             {
                 case 0:
                     Emun_USB_Device();
@@ -77,21 +76,21 @@ namespace IniTPM
             string TempStr;
 
             TempStr = "";
-            fixed (char* ptr_var2 = char_array1)
+            fixed (char* ptr_raw = char_array1)
             {
 
-                GBFunc(36, 0, ptr_var2, 0);
+                GBFunc(36, 0, ptr_raw, 0);
 
                 System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
-                byte* ptr_array = (byte*)ptr_var2;
-                fixed (char* ptr_null = char_array2)
+                byte* ptr_array = (byte*)ptr_raw;
+                fixed (char* ptr_decoded = char_array2)
                 {
-                    decoder.GetChars(ptr_array, 512, ptr_null, 512, false);
+                    decoder.GetChars(ptr_array, 512, ptr_decoded, 512, false);
 
                     for (int i = 0; i < 512; i++)
                     {
-                        if (ptr_null[i].ToString() != "\0")
-                            TempStr += ptr_null[i];
+                        if (ptr_decoded[i].ToString() != "\0")
+                            TempStr += ptr_decoded[i];
 
                     }
 
@@ -114,44 +113,43 @@ namespace IniTPM
             char[] char_array1 = new char[512];
             char[] char_array2 = new char[512];
 
-            fixed (char* ptr_var1 = char_array1)
+            fixed (char* ptr_buffer = char_array1)
             {
-                if (GBFunc(0, 0, ptr_var1, 0) != -1)//check for driver function exist
+                if (GBFunc(0, 0, ptr_buffer, 0) != -1)//check for driver function exist
                 {
-                    GBFunc(32, 0, ptr_var1, 0);
-                    Index = int.Parse((*ptr_var1).ToString());
+                    GBFunc(32, 0, ptr_buffer, 0);
+                    Index = int.Parse((*ptr_buffer).ToString());
                     if (Index > 0 && Check_Void() == 1)
                     {
 
                         D_Array = new Device_Array_Str[Index];
                         for (I = 0; I < Index; I++)
                         {
-                            GBFunc(33, I, ptr_var1, 0);
-                            D_Array[I].Device_Name = (*ptr_var1).ToString();
+                            GBFunc(33, I, ptr_buffer, 0);
+                            D_Array[I].Device_Name = (*ptr_buffer).ToString();
                             char_array1 = new char[512];
                             char_array2 = new char[512];
-                            fixed (char* ptr_null = char_array1)
+                            fixed (char* ptr_raw = char_array1)
                             {
 
-                                GBFunc(34, I, ptr_null, 0);
+                                GBFunc(34, I, ptr_raw, 0);
 
                                 System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
-                                byte* ptr_array = (byte*)ptr_null;
-                                fixed (char* ptr_null2 = char_array2)
+                                byte* ptr_array = (byte*)ptr_raw;
+                                fixed (char* ptr_decoded = char_array2)
                                 {
 
-                                    decoder.GetChars(ptr_array, 512, ptr_null2, 512, false);
+                                    decoder.GetChars(ptr_array, 512, ptr_decoded, 512, false);
 
                                     for (J = 0; J < 512; J++)
                                     {
-                                        if (ptr_null2[J].ToString() != "\0")
-                                            D_Array[I].Device_ID += ptr_null2[J];
+                                        if (ptr_decoded[J].ToString() != "\0")
+                                            D_Array[I].Device_ID += ptr_decoded[J];
 
                                     }
                                 }
                             }
                             D_Array[I].Device_Misc = "USB storage";
-                            //Next Step
                             try
                             {
                                 D_Array[I].Device_Info = new DriveInfo(D_Array[I].Device_Name + ":");
