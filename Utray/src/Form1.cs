@@ -761,11 +761,9 @@ namespace Utray
 			object Dev;
 			object Dev_List;
 			object Dev_ID;
-			IMPPsd info;
 			IMPCollection ilist;
 			IEnumerator ienum;
 			IMPArray arr1;
-			bool Src_File_Check = false;
 			string XML_String;
 			int Array_Len = 0,i=0;
 			string PWD_Str="" ;
@@ -779,7 +777,7 @@ namespace Utray
 
 	    		while (ienum.MoveNext())
 	    		{
-				Dev_ID = (object)ienum.Current;
+				Dev_ID = ienum.Current;
 				arr1 = (IMPArray)Dev_ID;
 				Array_Len = (int)arr1.GetLength();
 				for (i = 0; i < Array_Len; i ++)
@@ -1306,7 +1304,6 @@ switch(PSD_Flag)
 			{
 				Check_USB_Device();
 				USB_Device_Count = 0;
-				bool Check_USB = false;
 			}
 		}
 
@@ -1604,7 +1601,6 @@ switch(PSD_Flag)
 		{
 			string Src_File,PWD_Path,PSD_Pwd;
 			string BT_PWD = "";
-			string Mac_ADDR;
 			if( BT_Device_Array_Index != 0 && check_USB_ID( "UTPMOK" ) > 1)
 			{
 				if(BT_Flag)
@@ -1661,7 +1657,6 @@ PWD_Path = Dir_Name+ "\\" + BT_Device_Array[0] + Get_File_Name("PWD.dat" );
 			if( !BT_Flag )
 			{
 			int BT_Check;
-			string Mac_Addr_Str = "";
 			BT_Check = Check_BT_Busy();
 			if( BT_Check == 0)
 			{
@@ -1854,7 +1849,7 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 
 		}
 
-		public void Check_BT_Timer( object ststeInfo )
+		public void Check_BT_Timer( object stateInfo )
 		{
 						if( newThread1 == null || newThread1.IsAlive == false )
 						{
@@ -2044,7 +2039,7 @@ BT_Check_Flag_Times = Get_Reg_Seting( "RTimes" , 2);
 		private void Check_POWER(object sender, System.EventArgs args)
 		{
 			PowerModeChangedEventArgs pmce;
-			pmce = (PowerModeChangedEventArgs)(object)args;
+			pmce = (PowerModeChangedEventArgs)args;
 			switch (pmce.Mode )
 			{
 				

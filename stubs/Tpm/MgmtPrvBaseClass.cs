@@ -13,7 +13,7 @@ using CypherAtlApi;
 
 namespace IFXSPMGTPRVLib
 {
-    public class MgmtPrvBaseClass : IMPPsd
+    public class MgmtPrvBaseClass
     {
         private static string Setting(string name)
         {
@@ -97,10 +97,6 @@ namespace IFXSPMGTPRVLib
 
 namespace CypherAtlApi
 {
-    public interface IMPPsd
-    {
-    }
-
     public interface IMPCollection : IEnumerable
     {
     }
