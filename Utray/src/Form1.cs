@@ -514,7 +514,7 @@ namespace Utray
 			My_notifyIcon.Text = "Smart TPM";
 			My_notifyIcon.Visible = true;
 			My_notifyIcon.MouseDoubleClick += new System.Windows.Forms.MouseEventHandler(notifyIcon1_MouseDoubleClick);
-			My_notifyIcon.BalloonTipClicked+= new EventHandler(Bob_Click);
+			My_notifyIcon.BalloonTipClicked+= new EventHandler(Balloon_Click);
 			Make_Tray_Menu( 0 );
 		}
 
@@ -525,7 +525,7 @@ namespace Utray
 			{
 				case 0:
 					Menu1.MenuItems.Add( new MenuItem("About...", new EventHandler(AboClick)) );
-					Menu1.MenuItems.Add( new MenuItem("Initialization Wizard...", new EventHandler(ConfClick2)) );
+					Menu1.MenuItems.Add( new MenuItem("Initialization Wizard...", new EventHandler(WizardClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Live Update...", new EventHandler(LUClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Exit", new EventHandler(ExitClick)) );
 					break;
@@ -534,26 +534,26 @@ namespace Utray
 					Menu1.MenuItems.Add( new MenuItem("About...", new EventHandler(AboClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Configure Smart TPM Devices...", new EventHandler(ConfClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Live Update...", new EventHandler(LUClick)) );
-					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(HELP_Click)) );
+					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(View_PWD_Click)) );
 					Menu1.MenuItems.Add( new MenuItem("Encript/Decript File to Cloud", new EventHandler(Open_Cloud_TPM)) );
 					Menu1.MenuItems.Add( new MenuItem("Exit", new EventHandler(ExitClick)) );
 					break;
 				case 5:
 					Menu1.MenuItems.Add( new MenuItem("About...", new EventHandler(AboClick)) );
-					Menu1.MenuItems.Add( new MenuItem("Manual Logout...", new EventHandler(DupClick2)) );
+					Menu1.MenuItems.Add( new MenuItem("Manual Logout...", new EventHandler(LogoutClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Configure Smart TPM Devices...", new EventHandler(ConfClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Live Update...", new EventHandler(LUClick)) );
-					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(HELP_Click)) );
+					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(View_PWD_Click)) );
 					Menu1.MenuItems.Add( new MenuItem("Encript/Decript File to Cloud", new EventHandler(Open_Cloud_TPM)) );
 					Menu1.MenuItems.Add( new MenuItem("Exit", new EventHandler(ExitClick)) );
 					break;
 
 				default:
 					Menu1.MenuItems.Add( new MenuItem("About...", new EventHandler(AboClick)) );
-					Menu1.MenuItems.Add( new MenuItem("Manual Login...", new EventHandler(DupClick)) );
+					Menu1.MenuItems.Add( new MenuItem("Manual Login...", new EventHandler(LoginClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Configure Smart TPM Devices...", new EventHandler(ConfClick)) );
 					Menu1.MenuItems.Add( new MenuItem("Live Update...", new EventHandler(LUClick)) );
-					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(HELP_Click)) );
+					Menu1.MenuItems.Add( new MenuItem("View User Password", new EventHandler(View_PWD_Click)) );
 					Menu1.MenuItems.Add( new MenuItem("Encript/Decript File to Cloud", new EventHandler(Open_Cloud_TPM)) );
 					Menu1.MenuItems.Add( new MenuItem("Exit", new EventHandler(ExitClick)) );
 					break;
@@ -779,7 +779,7 @@ namespace Utray
 	    		{
 				Dev_ID = ienum.Current;
 				arr1 = (IMPArray)Dev_ID;
-				Array_Len = (int)arr1.GetLength();
+				Array_Len = arr1.GetLength();
 				for (i = 0; i < Array_Len; i ++)
 				{
 					XML_String = (string)arr1.GetElement(i);
@@ -830,7 +830,7 @@ namespace Utray
 			}
 		}
 
-		private void ConfClick2(object sender, System.EventArgs args)
+		private void WizardClick(object sender, System.EventArgs args)
 		{
 			Process myProcess = new Process();
 			myProcess.StartInfo.FileName = "IniTPM.exe";
@@ -917,7 +917,7 @@ namespace Utray
 			timer1.Enabled = false;
 		}
 
-		private void DupClick2(object sender, System.EventArgs args)
+		private void LogoutClick(object sender, System.EventArgs args)
 		{
 			Show_ICON_Tip( "Logout Smart TPM! Smart TPM will disable the TPM function!" );
 			UnMut_PSD();
@@ -929,7 +929,7 @@ namespace Utray
 			PSD_Flag = Mount_PSD_Flag.PSD_not_Mount_By_USB;
 		}
 
-		private void DupClick(object sender, System.EventArgs args)
+		private void LoginClick(object sender, System.EventArgs args)
 		{
 			Menual_login_TPM();
 		}
@@ -1000,16 +1000,14 @@ namespace Utray
 		private bool Check_Enc_Run()
 		{
 			Process[] myProcesses;
-			Process myprocess;			
 			string szProcessName = "EncFile";
 			myProcesses = System.Diagnostics.Process.GetProcessesByName(szProcessName);
 			if( myProcesses.Length != 0)
 			{
 			foreach( Process instance in myProcesses)
 			{
-			myprocess = instance;
 			try{
-			myprocess.Kill();
+			instance.Kill();
 			return true;
 			}
 			catch(Exception classex){			
@@ -1024,7 +1022,7 @@ namespace Utray
 
 		}
 		
-		private void HELP_Click(object sender, System.EventArgs args)
+		private void View_PWD_Click(object sender, System.EventArgs args)
 		{
 
 			if(TPM_USER_PWD.Length == 0)
@@ -1103,7 +1101,7 @@ namespace Utray
 			Make_Tray_Menu( 4 );
 		}
 
-		private void Bob_Click(object sender,System.EventArgs e)
+		private void Balloon_Click(object sender,System.EventArgs e)
 		{
 		}
 
